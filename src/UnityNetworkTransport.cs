@@ -200,6 +200,14 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
 
     public void LeaveRoom()
     {
+        NetworkTransport.RemoveHost(m_HostId);
+        m_HostId = -1;
+        m_ConnectionIds.Clear();
+        playerEntities.Clear();
+        if (matchInfo != null && !m_MatchJoined)
+            match.DestroyMatch(matchInfo.networkId, 0, (success, info) => Debug.Log("Match dropped: " + success));
+        matchInfo = null;
+        m_MatchJoined = false;
     }
 
     public NetworkEntity GetSelf()
@@ -311,9 +319,9 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
                         Debug.Log(String.Format("Data event, ConnectionID:{0} ChannelID: {1} Received Size: {2}",  connectionId, channelId, receivedSize));
                         m_Reader = new UnityEngine.Networking.NetworkReader(m_ReceiveBuffer);
                         // Reliability is inferred from the arriving channel, and the sender id is
-                        // passed as empty. The reader wraps the shared buffer, which the next
-                        // receive overwrites, so listeners must consume it before returning.
-                        listener.OnRealTimeMessageReceived(channelId == myReiliableChannelId, String.Empty, new WelbeVel.Networking.NetworkReader(m_ReceiveBuffer));
+                        // the connection id, the participant key. The reader wraps the shared buffer,
+                        // which the next receive overwrites, so listeners must consume it before returning.
+                        listener.OnRealTimeMessageReceived(channelId == myReiliableChannelId, connectionId.ToString(), new WelbeVel.Networking.NetworkReader(m_ReceiveBuffer));
                         break;
                     }
                 case NetworkEventType.DisconnectEvent:

@@ -55,11 +55,13 @@ namespace WelbeVel.Networking
 
         public void AcceptFromInbox(NetworkGameHandler instance)
         {
+            listener = instance;
             mpc.AcceptFromInbox(this);
         }
 
         public void AcceptInvitation(string invitationId, NetworkGameHandler instance)
         {
+            listener = instance;
             mpc.AcceptInvitation(invitationId, this);
         }
 

@@ -314,8 +314,10 @@ namespace WelbeVel.Networking
 
         void InvokeRPC(string senderID, NetworkReader reader)
         {
+            reader.ReadByte();
             var id = reader.ReadInt();
             var info = rpcList.Find(x => x.ID == id);
+            SendMessage(info.MethodName);
             switch (info.MethodName)
             {
                 case "RPCTest":

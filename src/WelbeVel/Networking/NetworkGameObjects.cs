@@ -115,6 +115,8 @@ namespace WelbeVel.Networking
                         NetworkGameObject networkGo;
                         if (instantiatedObjects.TryGetValue(objectId, out networkGo))
                         {
+                            networkGo.destroying = true;
+                            instantiatedObjects.Remove(objectId);
                             Destroy(networkGo.gameObject, delay);
                         }
                         else
@@ -151,7 +153,7 @@ namespace WelbeVel.Networking
             GameObject go = (GameObject)Instantiate(prefab, position, rotation);
             var writer = new NetworkWriter(64);
             var self = NetworkGameHandler.Instance.GetSelfEntity();
-            string objectId = self.ParticipantId;
+            string objectId = self.ParticipantId + "_" + nextObjectId++;
             if (NetworkGameHandler.debug)
             {
                 Debug.Log("Created an object with ID: " + objectId);

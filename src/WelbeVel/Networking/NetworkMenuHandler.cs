@@ -60,14 +60,11 @@ namespace WelbeVel.Networking
 
         public void StartMatchMaking()
         {
-            if (processing)
+            if (!Login() || processing)
                 return;
-            processing = true;
 
-            if (Login())
-            {
-                Singleton<NetworkGameHandler>.Instance.CreateQuickGame();
-            }
+            processing = true;
+            Singleton<NetworkGameHandler>.Instance.CreateQuickGame();
         }
 
         public void CancelMatchMaking()

@@ -55,7 +55,7 @@ namespace WelbeVel.Networking
 
         public char ReadChar()
         {
-            char result = BitConverter.ToChar(this.data, this.offset);
+            char result = (char)this.data[this.offset];
             this.offset++;
             return result;
         }

@@ -139,7 +139,7 @@ namespace WelbeVel.Networking
                 if (argType == typeof (string))
                 {
                     writer.Write(NetworkReader.StringType);
-                    writer.Write((string) arg);
+                    Write((string) arg);
                 }
                 else if (argType == typeof(int))
                 {

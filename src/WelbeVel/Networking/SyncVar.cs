@@ -52,7 +52,8 @@ namespace WelbeVel.Networking
 
 		protected void OnMessageReceived(string senderID, NetworkReader reader)
 		{
-		    if (reader.ReadByte() != MessageID) return;
+		    if (reader.Data[0] != MessageID) return;
+		    reader.ReadByte();
 		    ReceiveBytes(reader);
 		    if (OnValueChanged != null)
 		        OnValueChanged();
