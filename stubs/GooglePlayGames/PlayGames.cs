@@ -123,8 +123,6 @@ namespace GooglePlayGames.BasicApi.Multiplayer
     public class Invitation
     {
         public string InvitationId { get; internal set; }
-        public Participant Inviter { get; internal set; }
-        public uint Variant { get; internal set; }
     }
 
     public interface RealTimeMultiplayerListener
@@ -154,7 +152,7 @@ namespace GooglePlayGames.BasicApi.Multiplayer
     public class GamesState
     {
         public class Player { public int Pid, Port; }
-        public class Invite { public string Id, To, From; public int Order; }
+        public class Invite { public string Id, To; public int Order; }
 
         public class Room
         {
@@ -258,7 +256,7 @@ namespace GooglePlayGames.BasicApi.Multiplayer
                 var others = s.Players.Keys.Where(p => p != self && s.Present(p)).Take((int)maxOppponents).ToList();
                 if (others.Count < minOpponents) return null;
                 var room = NewRoom(s, minOpponents, maxOppponents, variant, false);
-                room.Invites.AddRange(others.Select(p => new GamesState.Invite { Id = "inv" + ++s.Next, To = p, From = self, Order = s.Next }));
+                room.Invites.AddRange(others.Select(p => new GamesState.Invite { Id = "inv" + ++s.Next, To = p, Order = s.Next }));
                 return room;
             });
         }
@@ -321,13 +319,10 @@ namespace GooglePlayGames.BasicApi.Multiplayer
             {
                 var room = s.Rooms.FirstOrDefault(r => r.Id == roomId);
                 if (room != null) { now = s.Connected(room).Where(p => p != self).ToList(); started = room.Started; }
-                return s.Rooms.SelectMany(r => r.Invites.Select(i => new { i, r.Variant })).Where(x => x.i.To == self && seenInvites.Add(x.i.Id)).ToList();
+                return s.Rooms.SelectMany(r => r.Invites).Where(i => i.To == self && seenInvites.Add(i.Id)).ToList();
             });
-            foreach (var x in invites)
-            {
-                var invitation = new Invitation { InvitationId = x.i.Id, Inviter = new Participant(x.i.From, "Player " + x.i.From.Substring(2)), Variant = x.Variant };
-                PlayGamesPlatform.Configuration.InvitationDelegate(invitation, false);
-            }
+            foreach (var invite in invites)
+                PlayGamesPlatform.Configuration.InvitationDelegate(new Invitation { InvitationId = invite.Id }, false);
             if (roomId != null && !connected && started)
             {
                 connected = true;

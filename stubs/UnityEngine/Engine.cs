@@ -31,7 +31,6 @@ namespace UnityEngine
             return new Quaternion { angles = new Vector3(wrap(euler.x), wrap(euler.y), wrap(euler.z)) };
         }
 
-        public static Quaternion Euler(float x, float y, float z) { return Euler(new Vector3(x, y, z)); }
         public static bool operator ==(Quaternion a, Quaternion b) { return a.angles == b.angles; }
         public static bool operator !=(Quaternion a, Quaternion b) { return !(a == b); }
     }
@@ -46,7 +45,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Application

@@ -204,7 +204,6 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime)
         {
             frame++;
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             DestroyDue();
             foreach (var behaviour in Live<MonoBehaviour>().Where(b => !b.started))

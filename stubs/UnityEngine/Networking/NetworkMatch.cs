@@ -35,7 +35,6 @@ namespace UnityEngine.Networking.Match
     {
         public NetworkID networkId;
         public string name;
-        public int currentSize, maxSize;
     }
 
     public class NetworkMatch : MonoBehaviour
@@ -86,7 +85,7 @@ namespace UnityEngine.Networking.Match
             Later(() => callback(true, "", Matches(false, matches => matches
                 .Where(m => m.Advertise && m.Name.Contains(matchNameFilter))
                 .Skip(startPageNumber * resultPageSize).Take(resultPageSize)
-                .Select(m => new MatchInfoSnapshot { networkId = (NetworkID)m.Id, name = m.Name, maxSize = (int)m.Size }).ToList())));
+                .Select(m => new MatchInfoSnapshot { networkId = (NetworkID)m.Id, name = m.Name }).ToList())));
         }
 
         public void CreateMatch(string matchName, uint matchSize, bool matchAdvertise, string matchPassword, string publicClientAddress,
