@@ -7,14 +7,6 @@ using GameState = WelbeVel.Networking.NetworkGameHandler.GameState;
 
 public class PlayGamesTests : Match
 {
-    void SendText(string text)
-    {
-        var writer = new NetworkWriter();
-        writer.Write(Game.TextMessage);
-        writer.Write(text);
-        NetworkGameHandler.SendMessageToAll(true, writer.ToArray());
-    }
-
     [Fact]
     public void SignInActivatesThePlatformAndSignsIn()
     {
@@ -45,7 +37,7 @@ public class PlayGamesTests : Match
     public void MessagesReachTheOtherWithTheSender()
     {
         Play("playgames");
-        SendText("hello");
+        Game.Command("send hello");
         Other.Do("send hi back");
         var self = Game.Handler.GetSelfEntity().ParticipantId;
         Frames(() => Other.Saw("Message from " + self + ": hello") && Saw("Message from " + Other.Id + ": hi back"));
@@ -148,10 +140,7 @@ public class UnetTests : Match
         Frames(() => Other.Lines("Relay server connected").Length == 2);
         Game.Menu.StartMatchMaking();
         Frames(() => Game.Handler.gameState == GameState.Playing);
-        var writer = new NetworkWriter();
-        writer.Write(Game.TextMessage);
-        writer.Write("two");
-        NetworkGameHandler.SendMessageToAll(true, writer.ToArray());
+        Game.Command("send two");
         Frames(() => Other.Saw("Message from 1: two"));
     }
 

@@ -301,12 +301,14 @@ namespace GooglePlayGames.BasicApi.Multiplayer
             PlayGamesHelperObject.RunOnGameThread(left.OnLeftRoom);
         }
 
-        public Participant GetSelf() { return new Participant(self, "Player " + Environment.ProcessId); }
+        static Participant ParticipantOf(string id) { return new Participant(id, "Player " + id.Substring(2)); }
+
+        public Participant GetSelf() { return ParticipantOf(self); }
 
         public List<Participant> GetConnectedParticipants()
         {
             if (roomId == null) return new List<Participant>();
-            return State(false, s => s.Rooms.Where(r => r.Id == roomId).SelectMany(s.Connected).Select(p => new Participant(p, "Player " + p.Substring(2))).ToList());
+            return State(false, s => s.Rooms.Where(r => r.Id == roomId).SelectMany(s.Connected).Select(ParticipantOf).ToList());
         }
 
         /// <summary>Each frame: invitations for this player, the room's changes, then its messages.</summary>
@@ -336,7 +338,7 @@ namespace GooglePlayGames.BasicApi.Multiplayer
                 peers = now;
                 if (joined.Length > 0) listener.OnPeersConnected(joined);
                 if (gone.Length > 0) listener.OnPeersDisconnected(gone);
-                foreach (var id in gone) listener.OnParticipantLeft(new Participant(id, "Player " + id.Substring(2)));
+                foreach (var id in gone) listener.OnParticipantLeft(ParticipantOf(id));
             }
             int port;
             byte[] data;

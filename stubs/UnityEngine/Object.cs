@@ -49,9 +49,7 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target)
         {
-            var go = target as GameObject ?? ((Component)target).gameObject;
-            while (go.transform.parent != null) go = go.transform.parent.gameObject;
-            go.kept = true;
+            (target as GameObject ?? ((Component)target).gameObject).Root.kept = true;
         }
 
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
