@@ -30,8 +30,8 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
     int myReiliableChannelId;
     int myUnreliableChannelId;
     /// <summary>
-    /// A connection id is added on each ConnectEvent. These ids are the broadcast targets and, as
-    /// strings, the participant keys.
+    /// A connection id is added on each ConnectEvent and removed on its DisconnectEvent. These ids are
+    /// the broadcast targets and, as strings, the participant keys.
     /// </summary>
     List<int> m_ConnectionIds = new List<int>();
     NetworkEntity self;
@@ -112,6 +112,7 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
         else
         {
             Debug.LogError("Create match failed: " + extendedinfo);
+            listener.OnRoomConnected(false);
         }
     }
 
@@ -142,6 +143,8 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
         byte error;
         NetworkTransport.ConnectAsNetworkHost(m_HostId, relayIp, relayPort, networkId, Utility.GetSourceID(), nodeId,
             out error);
+        if (error != (byte)NetworkError.Ok)
+            listener.OnRoomConnected(false);
     }
 
 
@@ -164,6 +167,7 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
         else
         {
             Debug.LogError("Join match failed: " + extendedinfo);
+            listener.OnRoomConnected(false);
         }
     }
 
@@ -177,6 +181,8 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
             Utility.GetSourceID(),
             nodeId, out error);
         Debug.Log("Connection id: " + conId);
+        if (error != (byte)NetworkError.Ok)
+            listener.OnRoomConnected(false);
     }
 
     public void AcceptFromInbox(NetworkGameHandler instance)
@@ -193,7 +199,7 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
         foreach (int connId in m_ConnectionIds)
         {
 			byte error;
-			NetworkTransport.Send(m_HostId, connId, myReiliableChannelId, data, data.Length, out error);
+			NetworkTransport.Send(m_HostId, connId, isReliable ? myReiliableChannelId : myUnreliableChannelId, data, data.Length, out error);
 			Debug.Log("SendMessageToAll Error is: " + error);
         }
     }
@@ -327,7 +333,8 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
                 case NetworkEventType.DisconnectEvent:
                     {
                         Debug.Log(String.Format("Connection disconnected, ConnectionID:{0}" , connectionId));
-                        
+                        m_ConnectionIds.Remove(connectionId);
+                        playerEntities.Remove(connectionId.ToString());
                         break;
                     }
             }

@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using GooglePlayGames;
 using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.Networking.Match;
 using WelbeVel.Networking;
 using Xunit;
 using GameState = WelbeVel.Networking.NetworkGameHandler.GameState;
@@ -11,7 +14,13 @@ public class PlayGamesTests : Match
     public void SignInActivatesThePlatformAndSignsIn()
     {
         Game.Start("playgames");
+        PlayGamesPlatform.Instance.SignOut();
         bool? signedIn = null;
+        Game.Handler.Authorize(true, ok => signedIn = ok);
+        Frames(() => signedIn != null);
+        Assert.False(signedIn);
+        Assert.False(Social.localUser.authenticated);
+        signedIn = null;
         Game.Handler.Authorize(false, ok => signedIn = ok);
         Frames(() => signedIn != null);
         Assert.True(signedIn);
@@ -136,12 +145,31 @@ public class UnetTests : Match
         Game.Menu.CancelMatchMaking();
         Assert.Equal(GameState.Aborted, Game.Handler.gameState);
         Frames(() => Other.Saw("Connection disconnected"));
+        Other.Do("players");
+        Frames(() => Other.Saw("Self index: 0"));
         Other.Do("play");
         Frames(() => Other.Lines("Relay server connected").Length == 2);
         Game.Menu.StartMatchMaking();
         Frames(() => Game.Handler.gameState == GameState.Playing);
         Game.Command("send two");
         Frames(() => Other.Saw("Message from 1: two"));
+    }
+
+    [Fact]
+    public void FailedJoinFailsTheSetup()
+    {
+        Game.Start("unet");
+        Frames(1);
+        // A listed match whose host has not reached the relay yet.
+        LocalNet.Use<List<NetworkMatch.Record>, bool>("matches.json", true, matches =>
+        {
+            matches.Add(new NetworkMatch.Record { Id = 1, Name = "myMatch", Advertise = true, HostPid = System.Environment.ProcessId });
+            return true;
+        });
+        Game.Menu.StartMatchMaking();
+        Game.Menu.StartMatchMaking();
+        Frames(() => Game.Handler.gameState == GameState.SetupFailed);
+        Assert.True(Saw("Join match failed"));
     }
 
     [Fact]

@@ -83,6 +83,8 @@ public class NetworkObjectTests : Match
     [Fact]
     public void SyncedValueReachesTheOtherBesideTheOtherMessages()
     {
+        // A third player's value under the same message id, listening before the match starts.
+        var thirdPlayer = new SyncFloat(Game.SyncMessage, "p_0", false);
         Play("playgames");
         var mine = Game.Values.Single(v => v.IsPlayer);
         var theirs = Game.Values.Single(v => !v.IsPlayer);
@@ -90,6 +92,7 @@ public class NetworkObjectTests : Match
         Other.Do("sync 7.5");
         Frames(() => theirs.Value == 7.5f && Saw("Synced value of " + Other.Id + ": 7.5"));
         Assert.Equal(0f, second.Value);
+        Assert.Equal(0f, thirdPlayer.Value);
         Other.Do("send after");
         Other.Do("spawn 1 1 1");
         Frames(() => Saw("Message from " + Other.Id + ": after") && Copies(Other.Id).Length == 1);

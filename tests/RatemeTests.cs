@@ -99,11 +99,12 @@ public class RatemeTests : Scene
     [Fact]
     public void GameTimeSavedAtQuitIsAddedAtTheNextStart()
     {
+        PlayerPrefs.SetFloat("timeroffset", 100);
         Begin(h => h.ShowAgainTime = 0.5f);
         EngineHost.RunFrame(2f);
         Application.Quit();
         float offset = PlayerPrefs.GetFloat("timeroffset");
-        Assert.Equal(Time.time, offset);
+        Assert.Equal(Time.time + 100, offset);
         Clear();
         PlayerPrefs.SetFloat("ratemedate", Time.time + offset - 1801);
         Begin(h => h.ShowAgainTime = 0.5f);

@@ -12,6 +12,8 @@ public class WireFormatTests
         writer.Write(true);
         writer.Write('x');
         writer.Write("text");
+        writer.Write("héllo wörld");
+        writer.Write(new string('a', 200));
         writer.Write((short)-2);
         writer.Write((ushort)3);
         writer.Write(-4);
@@ -27,6 +29,8 @@ public class WireFormatTests
         Assert.True(reader.ReadBoolean());
         Assert.Equal('x', reader.ReadChar());
         Assert.Equal("text", reader.ReadString());
+        Assert.Equal("héllo wörld", reader.ReadString());
+        Assert.Equal(new string('a', 200), reader.ReadString());
         Assert.Equal(-2, reader.ReadShort());
         Assert.Equal(3, reader.ReadUShort());
         Assert.Equal(-4, reader.ReadInt());

@@ -42,10 +42,12 @@ namespace GooglePlayGames
 
         public void Authenticate(Action<bool> callback) { Authenticate((success, error) => callback(success), false); }
 
+        /// <summary>A silent sign-in shows no screen: it works only while this copy's player is signed in.</summary>
         public void Authenticate(Action<bool, string> callback, bool silent)
         {
-            client.SignIn();
-            PlayGamesHelperObject.RunOnGameThread(() => callback(true, ""));
+            bool success = !silent || client.SignedIn;
+            if (success) client.SignIn();
+            PlayGamesHelperObject.RunOnGameThread(() => callback(success, success ? "" : "not signed in"));
         }
 
         public void SignOut() { client.SignOut(); }

@@ -138,8 +138,8 @@ namespace WelbeVel.Networking
             platform.Authenticate((b, s) =>
             {
                 mpc = platform.RealTime;
-                mAuthCallback.Invoke(true);
-            }, true);
+                mAuthCallback.Invoke(b);
+            }, silent);
         }
 
         private void DoAuthorize(bool silent, Action<bool> mAuthCallback)

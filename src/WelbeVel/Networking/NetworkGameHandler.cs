@@ -109,7 +109,7 @@ namespace WelbeVel.Networking
         {
             CleanUp();
             gameState = GameState.SettingUp;
-            multiplayerClient.CreateQuickGame(QuickGameOpponents, MaxOpponents, GameVariant, Singleton<NetworkGameHandler>.Instance);
+            multiplayerClient.CreateQuickGame(minEnemies < 0 ? QuickGameOpponents : (uint)minEnemies, MaxOpponents, GameVariant, Singleton<NetworkGameHandler>.Instance);
         }
 
 

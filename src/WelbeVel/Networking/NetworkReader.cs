@@ -63,7 +63,8 @@ namespace WelbeVel.Networking
         public string ReadString()
         {
             int length = this.ReadInt();
-            this.offset++;
+            // Skips the writer's own length prefix: seven bits a byte, the high bit set on all but the last.
+            while ((this.ReadByte() & 0x80) != 0) { }
             string result = Encoding.UTF8.GetString(this.data, this.offset, length);
             this.offset += length;
             return result;

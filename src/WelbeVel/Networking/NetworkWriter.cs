@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using UnityEngine;
 
 namespace WelbeVel.Networking
@@ -62,7 +63,7 @@ namespace WelbeVel.Networking
         /// </summary>
         public void Write(string value)
         {
-            writer.Write(value.Length);
+            writer.Write(Encoding.UTF8.GetByteCount(value));
             writer.Write(value);
         }
 

@@ -52,7 +52,7 @@ namespace WelbeVel.Networking
 
 		protected void OnMessageReceived(string senderID, NetworkReader reader)
 		{
-		    if (reader.Data[0] != MessageID) return;
+		    if (reader.Data[0] != MessageID || senderID != PlayerID) return;
 		    reader.ReadByte();
 		    ReceiveBytes(reader);
 		    if (OnValueChanged != null)

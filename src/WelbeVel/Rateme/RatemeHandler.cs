@@ -195,9 +195,9 @@ namespace WelbeVel.Rateme
 
         void OnApplicationQuit()
         {
-            // Saves the elapsed game time as the offset for the next launch.
+            // Saves the game time so far, this launch's and the offset it began with, for the next launch.
             if (UseGameTime)
-                PlayerPrefs.SetFloat("timeroffset", Time.time);
+                PlayerPrefs.SetFloat("timeroffset", Time.time + offset);
         }
     }
 
