@@ -25,7 +25,7 @@ public class NetworkObjectTests : Match
         Play("playgames");
         Other.Do("spawn 1 2 3");
         Other.Do("spawn 4 5 6");
-        Frames(() => Copies(Other.Id).Length == 2);
+        Frames(() => Copies(Other.Id).Length == 2 && Other.Lines("Spawned ").Length == 2);
         var spawned = Other.Lines("Spawned ").Select(l => l.Substring(8)).ToArray();
         Assert.Equal(spawned.OrderBy(s => s), Copies(Other.Id).Select(o => o.ID).OrderBy(s => s));
         Assert.Equal(new Vector3(4, 5, 6), Copies(Other.Id).Single(o => o.ID == spawned[1]).transform.position);
