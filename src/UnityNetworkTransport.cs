@@ -27,7 +27,7 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
     /// -1 means no host socket yet. Update does nothing until SetupHost assigns an id.
     /// </summary>
     int m_HostId = -1;
-    int myReiliableChannelId;
+    int myReliableChannelId;
     int myUnreliableChannelId;
     /// <summary>
     /// A connection id is added on each ConnectEvent and removed on its DisconnectEvent. These ids are
@@ -60,7 +60,7 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
         match = NetworkGameHandler.Instance.gameObject.AddComponent<NetworkMatch>();
     }
 
-    public void CreateWithInvitationScreen(uint minOpponents, uint maxOppponents, uint variant,
+    public void CreateWithInvitationScreen(uint minOpponents, uint maxOpponents, uint variant,
         ITransportListener listener)
     {
         
@@ -122,7 +122,7 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
         NetworkTransport.Init();
         ConnectionConfig config = new ConnectionConfig();
         // Channel ids follow AddChannel order: reliable fragmented first, unreliable second.
-        myReiliableChannelId = config.AddChannel(QosType.ReliableFragmented);
+        myReliableChannelId = config.AddChannel(QosType.ReliableFragmented);
         myUnreliableChannelId = config.AddChannel(QosType.Unreliable);
         // The topology allows at most 4 connections on this host.
         HostTopology topology = new HostTopology(config, 4);
@@ -199,7 +199,7 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
         foreach (int connId in m_ConnectionIds)
         {
 			byte error;
-			NetworkTransport.Send(m_HostId, connId, isReliable ? myReiliableChannelId : myUnreliableChannelId, data, data.Length, out error);
+			NetworkTransport.Send(m_HostId, connId, isReliable ? myReliableChannelId : myUnreliableChannelId, data, data.Length, out error);
 			Debug.Log("SendMessageToAll Error is: " + error);
         }
     }
@@ -327,7 +327,7 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
                         // Reliability is inferred from the arriving channel, and the sender id is
                         // the connection id, the participant key. The reader wraps the shared buffer,
                         // which the next receive overwrites, so listeners must consume it before returning.
-                        listener.OnRealTimeMessageReceived(channelId == myReiliableChannelId, connectionId.ToString(), new WelbeVel.Networking.NetworkReader(m_ReceiveBuffer));
+                        listener.OnRealTimeMessageReceived(channelId == myReliableChannelId, connectionId.ToString(), new WelbeVel.Networking.NetworkReader(m_ReceiveBuffer));
                         break;
                     }
                 case NetworkEventType.DisconnectEvent:

@@ -141,7 +141,7 @@ namespace GooglePlayGames.BasicApi.Multiplayer
     public interface IRealTimeMultiplayerClient
     {
         void CreateQuickGame(uint minOpponents, uint maxOpponents, uint variant, RealTimeMultiplayerListener listener);
-        void CreateWithInvitationScreen(uint minOpponents, uint maxOppponents, uint variant, RealTimeMultiplayerListener listener);
+        void CreateWithInvitationScreen(uint minOpponents, uint maxOpponents, uint variant, RealTimeMultiplayerListener listener);
         void AcceptFromInbox(RealTimeMultiplayerListener listener);
         void AcceptInvitation(string invitationId, RealTimeMultiplayerListener listener);
         void SendMessageToAll(bool reliable, byte[] data);
@@ -250,14 +250,14 @@ namespace GooglePlayGames.BasicApi.Multiplayer
                                  ?? NewRoom(s, minOpponents, maxOpponents, variant, true));
         }
 
-        /// <summary>The screen's pick: every other signed-in player, up to maxOppponents.</summary>
-        public void CreateWithInvitationScreen(uint minOpponents, uint maxOppponents, uint variant, RealTimeMultiplayerListener listener)
+        /// <summary>The screen's pick: every other signed-in player, up to maxOpponents.</summary>
+        public void CreateWithInvitationScreen(uint minOpponents, uint maxOpponents, uint variant, RealTimeMultiplayerListener listener)
         {
             Enter(listener, s =>
             {
-                var others = s.Players.Keys.Where(p => p != self && s.Present(p)).Take((int)maxOppponents).ToList();
+                var others = s.Players.Keys.Where(p => p != self && s.Present(p)).Take((int)maxOpponents).ToList();
                 if (others.Count < minOpponents) return null;
-                var room = NewRoom(s, minOpponents, maxOppponents, variant, false);
+                var room = NewRoom(s, minOpponents, maxOpponents, variant, false);
                 room.Invites.AddRange(others.Select(p => new GamesState.Invite { Id = "inv" + ++s.Next, To = p, Order = s.Next }));
                 return room;
             });

@@ -39,11 +39,11 @@ namespace WelbeVel.Networking
             return transport;
         }
 
-        public void CreateWithInvitationScreen(uint minOpponents, uint maxOppponents, uint variant,
+        public void CreateWithInvitationScreen(uint minOpponents, uint maxOpponents, uint variant,
             ITransportListener listener)
         {
             this.listener = listener;
-            mpc.CreateWithInvitationScreen(minOpponents, maxOppponents, variant, this);
+            mpc.CreateWithInvitationScreen(minOpponents, maxOpponents, variant, this);
         }
 
         public void CreateQuickGame(uint minOpponents, uint maxOpponents, uint variant, ITransportListener listener)
@@ -200,10 +200,10 @@ namespace WelbeVel.Networking
         public class NetworkPlayerEntity : NetworkEntity
         {
             internal Participant participant;
-            public NetworkPlayerEntity(Participant participant1, bool isMyself)
+            public NetworkPlayerEntity(Participant participant, bool isMyself)
             {
-                participant = participant1;
-                SetNetworkPlayer(participant1.ParticipantId, isMyself);
+                this.participant = participant;
+                SetNetworkPlayer(participant.ParticipantId, isMyself);
             }
         }
     }

@@ -11,7 +11,7 @@ namespace WelbeVel.Networking
         void Init(NetworkGameHandler networkGameHandler);
         void Authorize(bool silent, Action<bool> mAuthCallback);
         void CreateQuickGame(uint minOpponents, uint maxOpponents, uint variant, ITransportListener listener);
-        void CreateWithInvitationScreen(uint minOpponents, uint maxOppponents, uint variant, ITransportListener listener);
+        void CreateWithInvitationScreen(uint minOpponents, uint maxOpponents, uint variant, ITransportListener listener);
         void AcceptFromInbox(NetworkGameHandler instance);
         void AcceptInvitation(string invitationId, NetworkGameHandler instance);
         void SendMessageToAll(bool isReliable, byte[] data);

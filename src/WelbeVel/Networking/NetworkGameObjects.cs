@@ -138,10 +138,10 @@ namespace WelbeVel.Networking
             if (Singleton<NetworkGameHandler>.Instance.gameState == NetworkGameHandler.GameState.None)
             {
                 GameObject inst = (GameObject)Instantiate(prefab, position, rotation);
-                NetworkGameObject id = inst.GetComponent<NetworkGameObject>();
-                if (id != null && id.enabled)
+                NetworkGameObject networkComponent = inst.GetComponent<NetworkGameObject>();
+                if (networkComponent != null && networkComponent.enabled)
                 {
-                    id.enabled = false;
+                    networkComponent.enabled = false;
                 }
                 return inst;
             }
