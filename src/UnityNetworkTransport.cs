@@ -347,7 +347,6 @@ public class UnityNetworkTransport : MonoBehaviour, ITransport
     /// </summary>
     public static ITransport Realtime(NetworkGameHandler networkGameHandler)
     {
-        UnityNetworkTransport transport = networkGameHandler.gameObject.AddComponent<UnityNetworkTransport>();
-        return transport;
+        return networkGameHandler.gameObject.AddComponent<UnityNetworkTransport>();
     }
 }

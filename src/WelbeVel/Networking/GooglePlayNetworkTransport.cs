@@ -35,8 +35,7 @@ namespace WelbeVel.Networking
 
         public static GooglePlayNetworkTransport Realtime()
         {
-            GooglePlayNetworkTransport transport = new GooglePlayNetworkTransport();
-            return transport;
+            return new GooglePlayNetworkTransport();
         }
 
         public void CreateWithInvitationScreen(uint minOpponents, uint maxOpponents, uint variant,

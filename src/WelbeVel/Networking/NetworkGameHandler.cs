@@ -66,8 +66,7 @@ namespace WelbeVel.Networking
 
         protected void Start()
         {
-            var transport = multiplayerClient;
-            transport.Init(this);
+            multiplayerClient.Init(this);
         }
 
         ITransport multiplayerClient

@@ -90,9 +90,7 @@ namespace WelbeVel.Networking
                         string objectId = reader.ReadString();
                         Vector3 position = reader.ReadVector3();
                         Quaternion rotation = Quaternion.Euler(reader.ReadVector3());
-                        GameObject networkGo =
-                            (GameObject)
-                                Instantiate(this.networkPrefabsMap[objectIndex], position, rotation);
+                        GameObject networkGo = Instantiate(this.networkPrefabsMap[objectIndex], position, rotation);
                         networkGo.name = this.networkPrefabsMap[objectIndex].name + "_networkClone_" + objectId;
                         NetworkGameObject networkGoScript = networkGo.GetComponent<NetworkGameObject>();
                         if (networkGoScript == null)
@@ -137,7 +135,7 @@ namespace WelbeVel.Networking
         {
             if (Singleton<NetworkGameHandler>.Instance.gameState == NetworkGameHandler.GameState.None)
             {
-                GameObject inst = (GameObject)Instantiate(prefab, position, rotation);
+                GameObject inst = Instantiate(prefab, position, rotation);
                 NetworkGameObject networkComponent = inst.GetComponent<NetworkGameObject>();
                 if (networkComponent != null && networkComponent.enabled)
                 {
@@ -147,10 +145,10 @@ namespace WelbeVel.Networking
             }
             if (!_instance.networkPrefabsIndex.ContainsKey(prefab))
             {
-                Debug.LogError(("No prefab registered: " + prefab) + " in NetworkGameObjects");
+                Debug.LogError("No prefab registered: " + prefab + " in NetworkGameObjects");
                 return null;
             }
-            GameObject go = (GameObject)Instantiate(prefab, position, rotation);
+            GameObject go = Instantiate(prefab, position, rotation);
             var writer = new NetworkWriter(64);
             var self = NetworkGameHandler.Instance.GetSelfEntity();
             string objectId = self.ParticipantId + "_" + nextObjectId++;
@@ -202,7 +200,7 @@ namespace WelbeVel.Networking
             if (networkComponent == null)
             {
                 Debug.Log(
-                    ("Object " + gameObject) + " was not instantiated as NetworkGameObjects.NetworkInstantiate", gameObject);
+                    "Object " + gameObject + " was not instantiated as NetworkGameObjects.NetworkInstantiate", gameObject);
                 Destroy(gameObject);
                 return;
             }
