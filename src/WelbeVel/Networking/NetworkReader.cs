@@ -146,13 +146,13 @@ namespace WelbeVel.Networking
         {
             switch (type)
             {
-                case 1:
+                case StringType:
                     return ReadString();
-                case 2:
+                case FloatType:
                     return ReadFloat();
-                case 3:
+                case IntType:
                     return ReadInt();
-                case 4:
+                case LongType:
                     return ReadLong();
             }
             return null;
